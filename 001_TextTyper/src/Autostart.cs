@@ -14,7 +14,7 @@ namespace TextTyper;
 /// Der Eintrag führt <c>--tray</c> mit.
 internal static class Autostart
 {
-    public const string ValueName = "ALNOLIA TextTyper";
+    public const string ValueName = "IT SB TextTyper";
     const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
     const string ApprovedKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
 

@@ -152,6 +152,7 @@ static class Lang
         ["Übernehmen"] = "Capture",
         ["– markierten Text in TextTyper holen"] = "– bring the selected text into TextTyper",
         ["Eintippen"] = "Type",
+        ["Markierten Text übernehmen"] = "Capture selected text",
         ["– Countdown, dann Zielfenster anklicken"] = "– countdown, then click the target window",
         ["Erkennen"] = "Recognize",
         ["– Bereich wählen, Text darin übernehmen"] = "– select an area and capture the text in it",

@@ -871,7 +871,7 @@ public partial class MainWindow : Window
         OcrResult result;
         try
         {
-            result = await ScreenOcr.RecognizeAsync(img, keepLines: false);
+            result = await ScreenOcr.RecognizeAsync(img);
         }
         catch (Exception ex)
         {

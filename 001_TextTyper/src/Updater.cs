@@ -38,6 +38,9 @@ internal static class Updater
     /// </summary>
     private const string Product = "alnolia-texttyper";
 
+    /// <summary>Server des Herausgebers (Fehlerberichte: ServerUrl + "/report.php").</summary>
+    public const string ServerUrl = "https://updates.example";
+
     private const string PublicKeyPem =
         "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE/Xsk2Q8LUMAYDJpc3b3t7bgZMwj3\nL5JsOopWBe30OShS937HR1yhy+ZFxVc5Zyo5E6a3BeD9wX8sHCZF8YoUbA==\n-----END PUBLIC KEY-----";
 

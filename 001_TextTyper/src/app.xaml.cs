@@ -61,7 +61,7 @@ public partial class App : Application
             }
             // The "x8" format always gives eight hex digits, and the Local\ prefix confines the
             // event to the current session.
-            return @"Local\RaltaVo.Exit." + h.ToString("x8");
+            return @"Local\ALNOLIATextTyper.Exit." + h.ToString("x8");
         }
     }
 
