@@ -38,29 +38,20 @@ internal sealed class Hotkey
     public static readonly IReadOnlyDictionary<HotkeyAction, string> Defaults = FromStored(new Settings());
 
     /// <summary>Anzeige je Taste, z. B. „Strg“, „Alt“, „K“.</summary>
-    public string[] Parts()
-    {
-        var parts = new List<string>();
-        if (Modifiers.HasFlag(ModifierKeys.Control)) parts.Add(Lang.T("Strg"));
-        if (Modifiers.HasFlag(ModifierKeys.Alt)) parts.Add("Alt");
-        if (Modifiers.HasFlag(ModifierKeys.Shift)) parts.Add("Shift");
-        if (Modifiers.HasFlag(ModifierKeys.Windows)) parts.Add("Win");
-        parts.Add(KeyName(Key));
-        return parts.ToArray();
-    }
+    public string[] Parts() => [.. ModifierNames(Lang.T("Strg")), KeyName(Key)];
 
     public override string ToString() => string.Join("+", Parts());
 
     /// <summary>Gespeicherte Form, z. B. "Ctrl+Alt+Shift+C".</summary>
-    public string ToStorage()
+    public string ToStorage() => string.Join("+", [.. ModifierNames("Ctrl"), Key.ToString()]);
+
+    /// <summary>Die Modifier in fester Reihenfolge: Strg/Ctrl, Alt, Shift, Win.</summary>
+    private IEnumerable<string> ModifierNames(string ctrl)
     {
-        var parts = new List<string>();
-        if (Modifiers.HasFlag(ModifierKeys.Control)) parts.Add("Ctrl");
-        if (Modifiers.HasFlag(ModifierKeys.Alt)) parts.Add("Alt");
-        if (Modifiers.HasFlag(ModifierKeys.Shift)) parts.Add("Shift");
-        if (Modifiers.HasFlag(ModifierKeys.Windows)) parts.Add("Win");
-        parts.Add(Key.ToString());
-        return string.Join("+", parts);
+        if (Modifiers.HasFlag(ModifierKeys.Control)) yield return ctrl;
+        if (Modifiers.HasFlag(ModifierKeys.Alt)) yield return "Alt";
+        if (Modifiers.HasFlag(ModifierKeys.Shift)) yield return "Shift";
+        if (Modifiers.HasFlag(ModifierKeys.Windows)) yield return "Win";
     }
 
     /// <summary>

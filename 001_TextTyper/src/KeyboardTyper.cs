@@ -30,6 +30,7 @@ internal static class KeyboardTyper
     private const ushort VK_MASK = 0xE8;
 
     private static readonly int InputSize = System.Runtime.InteropServices.Marshal.SizeOf<INPUT>();
+    private static readonly INPUT[] Enter = Stroke(new KeyStroke(SC_ENTER, false, false));
 
     public static TypeResult Type(string text, IntPtr target, TypeOptions options, CancellationToken token, TypeStats stats)
     {
@@ -48,7 +49,7 @@ internal static class KeyboardTyper
                 i++;
             bool sent = c switch
             {
-                '\r' or '\n' => Send(Stroke(new KeyStroke(SC_ENTER, false, false))),
+                '\r' or '\n' => Send(Enter),
                 '\t' => Send(Stroke(new KeyStroke(SC_TAB, false, false))),
                 _ => SendChar(c, table, stats),
             };
@@ -57,7 +58,7 @@ internal static class KeyboardTyper
             if (options.DelayMs > 0 && token.WaitHandle.WaitOne(options.DelayMs))
                 return TypeResult.Cancelled;
         }
-        if (options.PressEnter && !Send(Stroke(new KeyStroke(SC_ENTER, false, false))))
+        if (options.PressEnter && !Send(Enter))
             return TypeResult.Blocked;
         return TypeResult.Done;
     }
@@ -96,14 +97,11 @@ internal static class KeyboardTyper
 
     private static bool SendChar(char c, LayoutTable? table, TypeStats stats)
     {
-        if (table is null)
-            return Send([Unicode(c, false), Unicode(c, true)]);
-        if (!table.TryGet(c, out var strokes))
-        {
+        if (table is not null && table.TryGet(c, out var strokes))
+            return Send(strokes.SelectMany(Stroke).ToArray());
+        if (table is not null)
             stats.UnicodeFallbacks++;
-            return Send([Unicode(c, false), Unicode(c, true)]);
-        }
-        return Send(strokes.SelectMany(Stroke).ToArray());
+        return Send([Unicode(c, false), Unicode(c, true)]);
     }
 
     /// <summary>One keystroke: Shift and AltGr (Ctrl + right Alt) around the key, released in reverse.</summary>

@@ -42,8 +42,15 @@ internal sealed class LayoutTable
 
     public bool TryGet(char c, out KeyStroke[] strokes) => _keys.TryGetValue(c, out strokes!);
 
-    /// <summary>Installierte Layouts als (KLID, Name): die gängigen zuerst, dann nach Namen.</summary>
-    public static List<(string Klid, string Name)> Available()
+    /// <summary>
+    /// Installierte Layouts als (KLID, Name): die gängigen zuerst, dann nach Namen. Read once per
+    /// run, since the window and the tray menu both list them at start-up.
+    /// </summary>
+    public static List<(string Klid, string Name)> Available() => Installed.Value;
+
+    private static readonly Lazy<List<(string Klid, string Name)>> Installed = new(ReadInstalled);
+
+    private static List<(string Klid, string Name)> ReadInstalled()
     {
         var all = new List<(string Klid, string Name)>();
         try
