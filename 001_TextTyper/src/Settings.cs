@@ -9,7 +9,7 @@ using System.Text.Json;
 
 namespace TextTyper;
 
-/// <summary>Persisted user settings (%AppData%\RaltaVo\settings.json).</summary>
+/// <summary>Persisted user settings (%LocalAppData%\ALNOLIATextTyper\settings.json).</summary>
 internal sealed class Settings
 {
     /// <summary>"auto" follows the system language; otherwise a supported code.</summary>

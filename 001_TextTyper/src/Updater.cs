@@ -20,7 +20,7 @@ namespace TextTyper;
 ///   &lt;media&gt;\alnolia-texttyper\releases\X.Y.Z\setup.exe
 /// The source is a UNC path or http(s) URL; relative "setup" paths are
 /// relative to it. A update updates ONLY the installation – settings and
-/// history stay (they live in %AppData%, see Paths.cs).
+/// history stay (they live in %LocalAppData%\ALNOLIATextTyper, see Paths.cs).
 /// </summary>
 internal sealed class UpdateOffer
 {
