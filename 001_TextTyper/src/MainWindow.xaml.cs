@@ -1484,8 +1484,8 @@ public partial class MainWindow : Window
     private async Task CheckUpdateAsync(bool manual = false)
     {
         // A manual check first saves the source field (errors ignored) and disables the button;
-        // finally always enables it again. Automatic checks write to the update labels only on
-        // success.
+        // finally, or the return for an empty source, enables it again. Automatic checks write to
+        // the update labels only on success.
         if (!Updater.IsInstalled)
         {
             if (manual)
@@ -1501,7 +1501,10 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(source))
         {
             if (manual)
+            {
                 LblUpdateState.Text = Lang.T("Keine Update-Quelle eingetragen.");
+                BtnCheckUpdate.IsEnabled = true;
+            }
             return;
         }
         try

@@ -126,7 +126,7 @@ namespace TextTyper
             // Copies back only when the TextBox was showing; when it was already collapsed, the
             // PasswordBox keeps its own value.
             if (_tb.Visibility == Visibility.Visible) { _sync = true; _pb.Password = _tb.Text; _sync = false; }
-            _tb.Text = string.Empty;
+            _sync = true; _tb.Text = string.Empty; _sync = false;
             _tb.Visibility = Visibility.Collapsed; _pb.Visibility = Visibility.Visible;
             _glyph.Text = "\uE890";
             _eye.ToolTip = Lang.T("Text anzeigen");

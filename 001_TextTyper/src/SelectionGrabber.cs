@@ -2,7 +2,7 @@
  * Reads the text selected in another program's focused control and also offers small clipboard
  * helpers. GrabAsync waits for the hotkey's modifier keys to be released. It then tries UI
  * Automation on a worker thread and falls back to sending a copy keystroke. The fallback saves the
- * earlier clipboard text, detects the copy through the clipboard sequence number, reads the
+ * earlier clipboard content, detects the copy through the clipboard sequence number, reads the
  * result, then restores or clears the clipboard and asks the clipboard history to drop the copied
  * text.
  */
@@ -71,8 +71,9 @@ internal static class SelectionGrabber
     private static async Task<string?> CopyViaClipboardAsync()
     {
         string? previous = null;
-        try { if (Forms.Clipboard.ContainsText()) previous = Forms.Clipboard.GetText(); }
-        catch { }
+        ClipboardSnapshot? other = null;   // content without text, such as an image
+        try { if (Forms.Clipboard.ContainsText()) previous = Forms.Clipboard.GetText(); else other = ClipboardSnapshot.Take(); }
+        catch { return null; }   // unreadable earlier content must not be overwritten by the copy
 
         // The sequence number changes on every clipboard write, so comparing against this snapshot
         // shows whether the copy produced new content even when the text is identical.
@@ -98,7 +99,9 @@ internal static class SelectionGrabber
 
         // When the copied text equals the earlier text, nothing needs restoring, so no extra write
         // happens.
-        if (previous == null) ClearClipboard();   // the copy replaced empty content
+        // Without earlier text the snapshot puts the other content back, or clears the clipboard
+        // when the copy replaced empty content.
+        if (previous == null) using (other) other?.Restore();
         else if (previous != text) SetTextPrivate(previous);
         // The history removal is started without being awaited, so its outcome never delays or
         // fails the grab.

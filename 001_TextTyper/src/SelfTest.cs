@@ -480,11 +480,11 @@ static class SelfTest
                     null, new Rect(0, 0, pxW, pxH));
             else
                 dc.DrawRectangle(new SolidColorBrush(Color.FromRgb(90, 107, 122)), null, new Rect(0, 0, pxW, pxH));
-            // Viewbox and viewport are the same absolute rectangle with no stretch, so the element
-            // is drawn at its own size without scaling.
+            // Viewbox and viewport are absolute rectangles of the same size with no stretch, so the
+            // element is drawn at its own size; the viewport starts at the padding, which frames it.
             dc.DrawRectangle(new VisualBrush(el) { Stretch = Stretch.None, ViewboxUnits = BrushMappingMode.Absolute,
                 Viewbox = new Rect(0, 0, pxW, pxH), ViewportUnits = BrushMappingMode.Absolute,
-                Viewport = new Rect(0, 0, pxW, pxH), AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top }, null, new Rect(0, 0, pxW, pxH));
+                Viewport = new Rect(pad, pad, pxW, pxH), AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top }, null, new Rect(0, 0, pxW, pxH));
         }
         // The DPI is raised with the scale, so the bitmap covers the same area in units but has
         // more pixels; for example a 300-unit card with padding and scale 1.5 is 332 units, or 498

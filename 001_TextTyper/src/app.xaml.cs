@@ -112,8 +112,9 @@ public partial class App : Application
         string? renderDir = renderAt >= 0 && renderAt + 1 < e.Args.Length ? e.Args[renderAt + 1] : null;
         int ocrAt = Array.FindIndex(e.Args, a => a.Equals("--ocrtest", StringComparison.OrdinalIgnoreCase));
         string? ocrImage = ocrAt >= 0 && ocrAt + 1 < e.Args.Length ? e.Args[ocrAt + 1] : null;
-        // When both switches are given, the --render folder decides the data location.
-        string? root = renderDir ?? ocrImage;
+        // When both switches are given, the --render folder decides the data location; for
+        // --ocrtest it is the image's folder.
+        string? root = renderDir ?? (ocrImage is null ? null : Path.GetDirectoryName(Path.GetFullPath(ocrImage)));
         if (root is not null)
         {
             // das Programm wird von einem anderen Ordner aus gestartet — die Daten am Produktpfad suchen

@@ -356,8 +356,9 @@ namespace ElreZo
             }
             // Expands %VARIABLES% and makes the folder absolute against the current directory,
             // which Main has set to the temp folder. Trailing backslashes are removed, so
-            // "C:\Tools\" becomes "C:\Tools" and a drive root "C:\" becomes "C:".
-            o.Dir = Path.GetFullPath(Environment.ExpandEnvironmentVariables(o.Dir)).TrimEnd('\\');
+            // "C:\Tools\" becomes "C:\Tools"; a drive root "C:\" keeps its backslash.
+            o.Dir = Path.GetFullPath(Environment.ExpandEnvironmentVariables(o.Dir));
+            if (o.Dir != Path.GetPathRoot(o.Dir)) o.Dir = o.Dir.TrimEnd('\\');
             return o;
         }
     }

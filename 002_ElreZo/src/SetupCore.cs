@@ -219,7 +219,9 @@ namespace ElreZo
             while (sw.Elapsed.TotalSeconds < seconds)
             {
                 // Laeuft nur noch die alte Version (TextTyper.exe), nicht weiter warten
-                if (Instances(dir).All(p => p.ProcessName == "TextTyper")) break;
+                var now = Instances(dir);
+                try { if (now.All(p => p.ProcessName == "TextTyper")) break; }
+                finally { now.ForEach(p => p.Dispose()); }
                 // Sends the same waiting text on each 200 ms poll, so status callbacks must be
                 // cheap.
                 if (status != null) status(Localization.F("Warte, bis {0} geschlossen ist …", "IT SB TextTyper")); System.Threading.Thread.Sleep(200);
