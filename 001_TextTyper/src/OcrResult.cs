@@ -1,6 +1,6 @@
 /*
  * Holds one text-recognition result; Ok is true exactly when Error is null, and Votes optionally
- * lists each pass's confidence and text.
+ * lists each reading's text, scale and variant.
  */
 using System.Collections.Generic;
 
@@ -11,7 +11,7 @@ namespace TextTyper
     /// </summary>
     internal sealed record OcrResult(string Text, string Language, string Pass, string Error = null)
     {
-        public List<(string Pass, double Confidence, string Text)> Votes { get; init; }
+        public List<(string Text, double Scale, string Variant)> Votes { get; init; }
 
         public bool Ok => Error == null;
     }

@@ -50,7 +50,7 @@ namespace TextTyper
         {
             // The start time serves as the cutoff for removing the capture from clipboard history,
             // moved back two seconds.
-            var extracted = DateTimeOffset.Now;
+            var started = DateTimeOffset.Now;
             // Taken before the tool starts, so the restored content is what was there before the
             // capture; it is disposed in the finally block on every exit.
             var previous = ClipboardSnapshot.Take();
@@ -63,16 +63,16 @@ namespace TextTyper
                 return IntPtr.Zero;
             }
 
-            var relayTarget = new HwndSourceParameters("RaltaVo.Clip")
+            var windowParameters = new HwndSourceParameters("RaltaVo.Clip")
             {
                 ParentWindow = new IntPtr(-3), // HWND_MESSAGE
                 Width = 0, Height = 0, WindowStyle = 0
             };
-            using var relay = new HwndSource(relayTarget);
-            relay.AddHook(WndProc);
+            using var messageWindow = new HwndSource(windowParameters);
+            messageWindow.AddHook(WndProc);
             // If the listener cannot be registered, hooked stays false and the loop compares the
             // clipboard sequence number with baseline instead.
-            bool hooked = AddClipboardFormatListener(relay.Handle);
+            bool hooked = AddClipboardFormatListener(messageWindow.Handle);
             uint baseline = Native.GetClipboardSequenceNumber();
 
             try
@@ -124,7 +124,7 @@ namespace TextTyper
                     {
                         // Vorherige Zwischenablage wiederherstellen, Aufnahme aus dem Verlauf entfernen.
                         previous.Restore();
-                        ClipboardHistory.RemoveImagesAsync(extracted.AddSeconds(-2));
+                        ClipboardHistory.RemoveImagesAsync(started.AddSeconds(-2));
                         return (Outcome.Ok, image);
                     }
                 }
@@ -135,7 +135,7 @@ namespace TextTyper
                 // On Cancelled, Timeout or NoSnipTool the clipboard is not restored; it keeps
                 // whatever is there now.
                 if (hooked)
-                    RemoveClipboardFormatListener(relay.Handle);
+                    RemoveClipboardFormatListener(messageWindow.Handle);
                 previous.Dispose();
             }
         }

@@ -120,11 +120,11 @@ internal static class ScreenOcr
         if (win == null) return new OcrResult("", lang, invTxt) { Votes = all };
         // Inside the winning group, the exact text seen most often wins; on a tie, the one with
         // fewer spaces wins.
-        var br = win.GroupBy(c => c.Text).OrderByDescending(g => g.Count()).ThenBy(g => g.Key.Count(c => c == ' ')).First();
-        var best = br.First();
+        var agreeing = win.GroupBy(c => c.Text).OrderByDescending(g => g.Count()).ThenBy(g => g.Key.Count(c => c == ' ')).First();
+        var best = agreeing.First();
         // The description names the variant, the scale and how many of all readings matched the
         // chosen text exactly.
-        return new OcrResult(best.Text, lang, $"{best.Variant} {best.Scale:0.#}×, {br.Count()}/{all.Count} gleich") { Votes = all };
+        return new OcrResult(best.Text, lang, $"{best.Variant} {best.Scale:0.#}×, {agreeing.Count()}/{all.Count} gleich") { Votes = all };
     }
 
     /// <summary>

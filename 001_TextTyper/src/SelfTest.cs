@@ -239,10 +239,10 @@ static class SelfTest
             if (res.Votes != null)
             {
                 // Groups the votes by their text and lists the most frequent first; each group
-                // shows how often it came up and, per vote, the first character of its third item
-                // followed by its second item.
-                foreach (var group in res.Votes.GroupBy(v => v.Item1).OrderByDescending(g => g.Count()))
-                    sb.AppendLine($"    {group.Count()}× {Quote(group.Key)}  ({string.Join(", ", group.Select(v => $"{v.Item3[0]}{v.Item2:0.#}"))})");
+                // shows how often it came up and, per vote, the first character of its variant
+                // followed by its scale.
+                foreach (var group in res.Votes.GroupBy(v => v.Text).OrderByDescending(g => g.Count()))
+                    sb.AppendLine($"    {group.Count()}× {Quote(group.Key)}  ({string.Join(", ", group.Select(v => $"{v.Variant[0]}{v.Scale:0.#}"))})");
             }
         }
 

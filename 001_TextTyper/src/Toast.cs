@@ -37,7 +37,7 @@ internal sealed class Toast : Window
     /// <summary>
     /// Badge colour for Info and for any kind not matched in Set.
     /// </summary>
-    private static readonly Color Green = Color.FromRgb(0x34, 0x56, 0x6b);
+    private static readonly Color InfoColor = Color.FromRgb(0x34, 0x56, 0x6b);
 
     /// <summary>Segoe Fluent Icons first, MDL2 as the pre-Win11
     /// fallback.</summary>
@@ -133,10 +133,10 @@ internal sealed class Toast : Window
         _icon.Source = LoadKeyboard();
         RenderOptions.SetBitmapScalingMode(_icon, BitmapScalingMode.HighQuality);
         // Both children share the single Grid cell and overlap.
-        var headStack = new Grid();
-        headStack.Children.Add(_icon);
-        headStack.Children.Add(_big);
-        _badge.Child = headStack;
+        var badgeContent = new Grid();
+        badgeContent.Children.Add(_icon);
+        badgeContent.Children.Add(_big);
+        _badge.Child = badgeContent;
         var texts = new StackPanel
         {
             VerticalAlignment = VerticalAlignment.Center,
@@ -246,7 +246,7 @@ internal sealed class Toast : Window
             ToastKind.Ok => Color.FromRgb(0x3f, 0xa3, 0x4d),
             ToastKind.Warn => Color.FromRgb(0xe0, 0x82, 0x00),
             ToastKind.Error => Color.FromRgb(0xd9, 0x3f, 0x44),
-            _ => Green,
+            _ => InfoColor,
         };
         _badge.Background = new SolidColorBrush(c);
         string? glyph = kind switch
@@ -323,16 +323,16 @@ internal sealed class Toast : Window
         var src = PresentationSource.FromVisual(this);
         // M11 and M22 are the horizontal and vertical device scale factors; without a presentation
         // source, 1.0 is assumed.
-        double d = src?.CompositionTarget?.TransformToDevice.M11 ?? 1.0;
-        double s = src?.CompositionTarget?.TransformToDevice.M22 ?? 1.0;
+        double scaleX = src?.CompositionTarget?.TransformToDevice.M11 ?? 1.0;
+        double scaleY = src?.CompositionTarget?.TransformToDevice.M22 ?? 1.0;
         // At 150% a 300 × 100 card becomes 450 × 150 pixels, and the 8-unit gap below becomes 12
         // pixels.
-        int w = (int)Math.Ceiling(ActualWidth * d), ht = (int)Math.Ceiling(ActualHeight * s);
+        int w = (int)Math.Ceiling(ActualWidth * scaleX), ht = (int)Math.Ceiling(ActualHeight * scaleY);
         // SWP_NOSIZE keeps the size WPF chose through SizeToContent, so the zero width and height
         // are ignored. HWND_TOPMOST reasserts topmost order on every placement, and SWP_NOACTIVATE
         // leaves focus where it was.
         Native.SetWindowPos(h, Native.HWND_TOPMOST,
-            wa.Right - w - (int)(8 * d), wa.Bottom - ht - (int)(8 * s), 0, 0,
+            wa.Right - w - (int)(8 * scaleX), wa.Bottom - ht - (int)(8 * scaleY), 0, 0,
             Native.SWP_NOACTIVATE | Native.SWP_NOSIZE
             | Native.SWP_SHOWWINDOW);
     }

@@ -55,13 +55,13 @@ internal static class Updater
     /// Returns "" for a null node, a missing key, or a non-string value, since GetValue throws on
     /// those and the catch absorbs it.
     /// </summary>
-    private static string S(System.Text.Json.Nodes.JsonNode? n, string key)
+    private static string ReadString(System.Text.Json.Nodes.JsonNode? n, string key)
     {
         try { return n?[key]?.GetValue<string>() ?? ""; } catch { return ""; }
     }
     private static System.Text.Json.Nodes.JsonNode? Installed()
     {
-        // Null when installed.json is missing or invalid, which S then turns into empty strings.
+        // Null when installed.json is missing or invalid, which ReadString then turns into empty strings.
         try { return JsonNode.Parse(File.ReadAllText(InstalledFile)); }
         catch { return null; }
     }
@@ -80,12 +80,12 @@ internal static class Updater
                 // through to the installation's value and then to the built-in URL.
                 if (File.Exists(UpdateFile))
                 {
-                    var own = S(JsonNode.Parse(File.ReadAllText(UpdateFile)), "source");
+                    var own = ReadString(JsonNode.Parse(File.ReadAllText(UpdateFile)), "source");
                     if (own.Length > 0) return own;
                 }
             }
             catch { }
-            var inst = S(Installed(), "UpdateSource");
+            var inst = ReadString(Installed(), "UpdateSource");
             return inst.Length > 0 ? inst : "https://updates.example/alnolia-texttyper";
         }
     }
@@ -116,12 +116,12 @@ internal static class Updater
             ? await Http.GetStringAsync(Combine(source, "version.json"))
             : await File.ReadAllTextAsync(Combine(source, "version.json"));
         // Network, file and parse errors propagate to the caller; a body of JSON null gives a null
-        // node, and S then yields an offer of empty strings.
+        // node, and ReadString then yields an offer of empty strings.
         var json = JsonNode.Parse(body)!;
         return new UpdateOffer
         {
-            Version = S(json, "version"), Setup = S(json, "setup"), Notes = S(json, "notes"),
-            Sha256 = S(json, "sha256"), Date = S(json, "date"), Sig = S(json, "sig"),
+            Version = ReadString(json, "version"), Setup = ReadString(json, "setup"), Notes = ReadString(json, "notes"),
+            Sha256 = ReadString(json, "sha256"), Date = ReadString(json, "date"), Sig = ReadString(json, "sig"),
             Source = source
         };
     }

@@ -414,15 +414,15 @@ namespace ElreZo
             bool Want(int i, bool chosen) { return !isUpdate ? chosen : chosen && File.Exists(files[i]) && ShortcutBelongs(files[i], o.Dir, true); }
             // Set when an uninstall shortcut under a different fixed name was removed, so it can
             // be replaced by the current-language one below.
-            bool legacyDeave = false;
+            bool legacyRemoved = false;
             foreach (var lnk in UninstallShortcuts(o))
                 if (!string.Equals(lnk, files[2], StringComparison.OrdinalIgnoreCase) && File.Exists(lnk) && ShortcutBelongs(lnk, o.Dir, true))
-                    try { File.Delete(lnk); legacyDeave = true; } catch (Exception e) { Log.Write("Verknüpfung nicht gelöscht: " + e.Message); }
+                    try { File.Delete(lnk); legacyRemoved = true; } catch (Exception e) { Log.Write("Verknüpfung nicht gelöscht: " + e.Message); }
             if (Want(0, o.Desktop)) Shortcut(files[0], target, Path.GetDirectoryName(target), icon, Tagline);
             if (Want(1, o.StartMenu)) Shortcut(files[1], target, Path.GetDirectoryName(target), icon, Tagline);
             // On an update, the removed uninstall shortcut is replaced under the current name even
             // if that file did not exist before.
-            if (Want(2, o.StartMenu) || (isUpdate && o.StartMenu && legacyDeave))
+            if (Want(2, o.StartMenu) || (isUpdate && o.StartMenu && legacyRemoved))
                 Shortcut(files[2], deinst, o.Dir, icon, Localization.F("{0} entfernen (Einstellungen bleiben erhalten)", "IT SB TextTyper"));
         }
 
@@ -570,17 +570,17 @@ namespace ElreZo
             string self = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
             // A running executable cannot delete itself, so when this process lives inside the
             // install folder its own file is skipped.
-            bool deaveSelf = self.StartsWith(o.Dir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+            bool leaveSelf = self.StartsWith(o.Dir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
             // Attributes are reset first so read-only files can be deleted; failures are logged
             // and the loop continues.
             foreach (var f in Directory.GetFiles(o.Dir, "*", SearchOption.AllDirectories))
-                if (!deaveSelf || !string.Equals(f, self, StringComparison.OrdinalIgnoreCase))
+                if (!leaveSelf || !string.Equals(f, self, StringComparison.OrdinalIgnoreCase))
                     try { File.SetAttributes(f, FileAttributes.Normal); File.Delete(f); } catch (Exception e) { Log.Write("Nicht löschbar: " + f + " – " + e.Message); }
             // Longest paths first, so child folders go before their parents; non-recursive deletes
             // remove only folders that are already empty.
             foreach (var d in Directory.GetDirectories(o.Dir, "*", SearchOption.AllDirectories).OrderByDescending(x => x.Length))
                 try { Directory.Delete(d, false); } catch { }
-            if (deaveSelf)
+            if (leaveSelf)
             {
                 // ping -n 3 delays cmd.exe about two seconds, letting this process exit before
                 // rmdir removes the folder with the uninstaller in it. The process is not awaited.
