@@ -63,11 +63,11 @@ public partial class MainWindow : Window
     private string _secret = "";
     /// <summary>
     /// WndProc compares the WM_HOTKEY id against these constants, while RegisterHotkeys registers
-    /// each action under (int)action, so these numbers must equal the HotkeyAction values.
+    /// each action under (int)action, so these ids are taken from the HotkeyAction values.
     /// </summary>
-    private const int HotkeyGrab = 1;   // IDs der registrierten Kürzel
-    private const int HotkeyType = 2;
-    private const int HotkeyOcr = 3;
+    private const int HotkeyGrab = (int)HotkeyAction.Grab;   // IDs der registrierten Kürzel
+    private const int HotkeyType = (int)HotkeyAction.Type;
+    private const int HotkeyOcr = (int)HotkeyAction.Ocr;
     /// <summary>
     /// The action whose shortcut is being re-recorded. While it is set, all global hotkeys are
     /// unregistered and OnRecordKey takes the key presses.
@@ -601,8 +601,7 @@ public partial class MainWindow : Window
         {
             // Starts a new instance with "--restart" before exiting. If starting fails, this
             // instance keeps running and shows the error.
-            ProcessStartInfo startInfo = new(Paths.Exe, "--restart") { UseShellExecute = false };
-            Process.Start(startInfo)?.Dispose();
+            Process.Start(new ProcessStartInfo(Paths.Exe, "--restart") { UseShellExecute = false })?.Dispose();
         }
         catch (Exception ex)
         {
@@ -1214,7 +1213,7 @@ public partial class MainWindow : Window
         BtnOcrMore.IsEnabled = !selecting && !typingNow && !counting && !recognizing;
         UpdateOcrBar();
 
-        StatusPill.Tag = typingNow ? "busy" : selecting ? "busy" : recognizing ? "busy" : counting ? "warn" : !hasText ? "idle" : "ok";
+        StatusPill.Tag = typingNow || selecting || recognizing ? "busy" : counting ? "warn" : !hasText ? "idle" : "ok";
         LblPill.Text = typingNow ? Lang.T("Tippt …") : selecting ? Lang.T("Bereich wählen …") : recognizing ? Lang.T("Erkenne Text …") : counting ? Lang.F("Countdown {0} s", _countdownLeft) : hasText ? Lang.T("Text bereit") : Lang.T("Bereit");
         UpdateLayoutHint();
 
@@ -1623,7 +1622,7 @@ public partial class MainWindow : Window
         var left = Math.Clamp(rect.Left, area.Left, Math.Max(area.Left, area.Right - (rect.Right - rect.Left)));
         var top = Math.Clamp(rect.Top, area.Top, Math.Max(area.Top, area.Bottom - (rect.Bottom - rect.Top)));
         if (left != rect.Left || top != rect.Top)
-            Native.SetWindowPos(_hwnd, IntPtr.Zero, left, top, 0, 0, 0x0001 | 0x0004 | 0x0010);   // SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE
+            Native.SetWindowPos(_hwnd, IntPtr.Zero, left, top, 0, 0, Native.SWP_NOSIZE | Native.SWP_NOZORDER | Native.SWP_NOACTIVATE);
     }
 
     /// <summary>Beim Verschieben auf einen anderen Monitor: dessen Höhen-Grenze gilt gleich.</summary>

@@ -79,10 +79,9 @@ namespace TextTyper
             {
                 try
                 {
-                    var snipStart = new ProcessStartInfo("ms-screenclip:") { UseShellExecute = true };
                     // The Process object is disposed at once; the tool is not tracked after
                     // launch.
-                    Process.Start(snipStart)?.Dispose();
+                    Process.Start(new ProcessStartInfo("ms-screenclip:") { UseShellExecute = true })?.Dispose();
                 }
                 catch (Exception e)
                 {
@@ -150,7 +149,7 @@ namespace TextTyper
             var pixels = await ReadImageAsync();
             if (pixels == null) return null;
             SelectionGrabber.ClearClipboard();
-            ClipboardHistory.RemoveImagesAsync(default(DateTimeOffset?));
+            ClipboardHistory.RemoveImagesAsync(null);
             return pixels;
         }
 

@@ -56,8 +56,7 @@ internal static class ScreenOcr
         {
             // The raw path skips stretching, inversion, scaling and padding, and recognises the
             // grey image once.
-            var gg = Gray(img);
-            return new OcrResult((await RunAsync(engine, gg, img.Width, img.Height)).Text, lang, "roh");
+            return new OcrResult((await RunAsync(engine, Gray(img), img.Width, img.Height)).Text, lang, "roh");
         }
         var (gray, w, h, inv) = await Task.Run(() =>
         {
@@ -105,9 +104,8 @@ internal static class ScreenOcr
                 // ends the loop even if a smaller one would.
                 if (spent + put > PixelBudget) break;
                 spent += put;
-                var extra = all;
                 var (t, _) = await RunScaled(engine, gray, w, h, probe);
-                extra.Add((t, probe, invTxt));
+                all.Add((t, probe, invTxt));
             }
         }
         finally { Array.Clear(gray); }
@@ -132,7 +130,7 @@ internal static class ScreenOcr
     /// and it is never below 0.1. With a limit of 1048, an 800×200 image gives min(1000/800,
     /// 1000/200) = 1.25.
     /// </summary>
-    private static double Fit(int w, int h, int max) => Math.Max(0.1, Math.Min((max - 48.0) / w, (max - 48.0) / h));
+    private static double Fit(int w, int h, int max) => Math.Max(0.1, Math.Min((max - 2.0 * Pad) / w, (max - 2.0 * Pad) / h));
 
     private static async Task<(string, double)> RunScaled(OcrEngine engine, byte[] g, int w, int h, double s)
     {

@@ -257,7 +257,7 @@ internal sealed class Toast : Window
         // The countdown number wins over the glyph. A number uses the window's own font at size
         // 20, a glyph the icon font at 18.
         _big.Text = big ?? glyph ?? "";
-        _big.FontFamily = big != null ? (FontFamily)FontFamily : IconFont;
+        _big.FontFamily = big != null ? FontFamily : IconFont;
         _big.FontSize = big != null ? 20 : 18;
         _big.Visibility = (big != null || glyph != null)
             ? Visibility.Visible : Visibility.Collapsed;

@@ -135,14 +135,12 @@ public partial class App : Application
         }
         if (renderDir is not null)
         {
-            int exitCode = await SelfTest.Render(renderDir);
-            Shutdown(exitCode);
+            Shutdown(await SelfTest.Render(renderDir));
             return;
         }
         if (ocrImage is not null)
         {
-            int exitCode = await SelfTest.OcrTest(ocrImage);
-            Shutdown(exitCode);
+            Shutdown(await SelfTest.OcrTest(ocrImage));
             return;
         }
 

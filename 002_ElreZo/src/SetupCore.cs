@@ -63,9 +63,7 @@ namespace ElreZo
         public static string CopyrightLines(string c)
         {
             int i = c.IndexOf(", ", StringComparison.Ordinal);
-            string part1 = i > 0 ? c.Substring(0, i) : c;
-            string part2 = i > 0 ? c.Substring(i + 2) : "";
-            return (i > 0 ? part1 + "\n" + part2 : c).Replace(" · ", "\n");
+            return (i > 0 ? c.Substring(0, i) + "\n" + c.Substring(i + 2) : c).Replace(" · ", "\n");
         }
 
         /// <summary>
@@ -365,9 +363,7 @@ namespace ElreZo
                 // On an update without an explicit autostart choice, the current Run value is kept
                 // as it is. Example: an update with no autostart option and an existing Run value
                 // rewrites that value to the new path.
-                bool ovr = isUpdate && !o.AutostartGiven;
-                bool autost = ovr ? AutostartPresent() : o.Autostart;
-                SetAutostart(o.Dir, autost);
+                SetAutostart(o.Dir, isUpdate && !o.AutostartGiven ? AutostartPresent() : o.Autostart);
                 WriteRegistry(o);
             }
             // Runs even when o.Registry is false, since the shortcuts may have changed.
