@@ -1,5 +1,5 @@
 /*
- * Facts the app shares with its setup (SetupCore in 002_ElreZo); keep both equal.
+ * Facts the app shares with its setup (SetupCore in ElreZo); keep both equal.
  */
 namespace TextTyper;
 
