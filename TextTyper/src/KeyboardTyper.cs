@@ -24,7 +24,7 @@ internal enum TypeResult { Done, Cancelled, FocusChanged, ModifiersHeld, Blocked
 
 internal static class KeyboardTyper
 {
-    private const int VK_SHIFT = 0x10, VK_CONTROL = 0x11, VK_MENU = 0x12, VK_ESCAPE = 0x1B, VK_LWIN = 0x5B, VK_RWIN = 0x5C;
+    private const int VK_SHIFT = 0x10, VK_CONTROL = 0x11, VK_MENU = 0x12, VK_LWIN = 0x5B, VK_RWIN = 0x5C;
     private const ushort SC_ENTER = 0x1C, SC_TAB = 0x0F, SC_LSHIFT = 0x2A, SC_LCTRL = 0x1D, SC_ALT = 0x38;
     /// <summary>Eine unbelegte virtuelle Taste – sie verdeckt das Loslassen von Alt.</summary>
     private const ushort VK_MASK = 0xE8;

@@ -1054,7 +1054,7 @@ public partial class MainWindow : Window
     private void OnCountdownTick()
     {
         // Escape is checked once per tick, so it aborts only when it is down at a tick.
-        if (Native.IsKeyDown(0x1B))   // VK_ESCAPE
+        if (Native.IsKeyDown(Native.VK_ESCAPE))
         {
             StopCountdown();
             SetStatus(Lang.T("Abgebrochen."));

@@ -92,7 +92,7 @@ namespace TextTyper
                 var stop = Stopwatch.StartNew();
                 // Seeded with the current key state, so an ESC already held when the capture
                 // starts does not count as a press.
-                bool escWasDown = Native.IsKeyDown(0x1B);
+                bool escWasDown = Native.IsKeyDown(Native.VK_ESCAPE);
 
                 while (stop.Elapsed < timeout)
                 {
@@ -103,7 +103,7 @@ namespace TextTyper
                         return (Outcome.Cancelled, null);
 
                     // Neu gedrücktes ESC bricht ab.
-                    bool escDown = Native.IsKeyDown(0x1B);
+                    bool escDown = Native.IsKeyDown(Native.VK_ESCAPE);
                     if (escDown && !escWasDown)
                         return (Outcome.Cancelled, null);
                     escWasDown = escDown;
