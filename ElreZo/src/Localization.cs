@@ -357,9 +357,18 @@ namespace ElreZo
             // Expands %VARIABLES% and makes the folder absolute against the current directory,
             // which Main has set to the temp folder. Trailing backslashes are removed, so
             // "C:\Tools\" becomes "C:\Tools"; a drive root "C:\" keeps its backslash.
-            o.Dir = Path.GetFullPath(Environment.ExpandEnvironmentVariables(o.Dir));
-            if (o.Dir != Path.GetPathRoot(o.Dir)) o.Dir = o.Dir.TrimEnd('\\');
+            o.Dir = FullDir(Environment.ExpandEnvironmentVariables(o.Dir));
             return o;
+        }
+
+        /// <summary>
+        /// The absolute folder without trailing backslashes, except a drive root such as "C:\",
+        /// which keeps its backslash. Parse and the setup window's folder field share this rule.
+        /// </summary>
+        public static string FullDir(string dir)
+        {
+            dir = Path.GetFullPath(dir);
+            return dir == Path.GetPathRoot(dir) ? dir : dir.TrimEnd('\\');
         }
     }
 
